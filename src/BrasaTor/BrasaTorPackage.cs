@@ -1,9 +1,10 @@
 using Community.VisualStudio.Toolkit;
 using BrasaTor.Commands;
-using BrasaTor.Options.OptionsProvider;
+using static BrasaTor.Options.OptionsProvider;
 using ZaldaLin;
 using ZaldaLin.ToolWindows;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
 using System;
 using System.Reflection;
 using System.Runtime.InteropServices;

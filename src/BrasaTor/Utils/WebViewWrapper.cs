@@ -909,7 +909,7 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
         private static bool DetermineTheme()
         {
             var useLightTheme = AdvancedOptions.Instance.Theme == Theme.Light;
-            if (AdvancedOptions.Instance.Theme == Theme.Auto)
+            if (AdvancedOptions.Instance.Theme == Theme.Automatic)
             {
                 var backgroundColor = (Application.Current.Resources[CommonControlsColors.TextBoxBackgroundBrushKey] as System.Windows.Media.SolidColorBrush)?.Color;
                 useLightTheme = ColorUtilities.CompareContrastWithBlackAndWhite(backgroundColor.Value) == ContrastComparisonResult.ContrastHigherWithBlack;

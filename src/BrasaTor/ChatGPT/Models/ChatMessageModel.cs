@@ -31,4 +31,10 @@ namespace BrasaTor.ChatGPT.Models
         [property: JsonProperty(PropertyName = "message")] ChatMessageModel Message,
         [property: JsonProperty(PropertyName = "finish_reason")] string FinishReason
     );
+
+    public record UsageModel(
+        [property: JsonProperty(PropertyName = "prompt_tokens")] int PromptTokens,
+        [property: JsonProperty(PropertyName = "completion_tokens")] int CompletionTokens,
+        [property: JsonProperty(PropertyName = "total_tokens")] int TotalTokens
+    );
 }
