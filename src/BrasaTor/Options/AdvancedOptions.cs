@@ -70,5 +70,10 @@ namespace BrasaTor.Options
         [DefaultValue("velvelin-full")]
         public string VelvelinModel { get; set; } = "velvelin-full";
 
+        [DisplayName("Velvelin API Endpoint")]
+        [Description("Address of the Velvelin chat completions API.")]
+        [DefaultValue("https://api.chatassistant.example/v1/chat/completions")]
+        public string ApiEndpoint { get; set; } = "https://api.chatassistant.example/v1/chat/completions";
+
     }
 }
