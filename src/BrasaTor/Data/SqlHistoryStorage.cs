@@ -158,7 +158,7 @@ namespace BrasaTor.Data
         // Messages
         public async Task<Message> AddAsync(int chatId, Message message)
         {
-            // The chatId argument is not used; the ChatId stored comes from message.ChatId.
+            message.ChatId = chatId;
             var connection = await GetConnectionAsync();
 
             using (var transaction = connection.BeginTransaction())
