@@ -397,7 +397,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                     // added in this call.
                     await messageService.DeleteByChatIdAsync(CurrentChat.Id);
                     Messages.Remove(assistantMessage);
-                    Messages.Remove(userMessage);
+                    Messages.Remove(Messages.FirstOrDefault(m => m.Id == userMessage.Id));
                     await browser.RenderContent(Messages);
                     await ShowError("Authentication failed. Please check your API key in Tools > Options > BrasaTor.", isAuthError: true);
                 }
