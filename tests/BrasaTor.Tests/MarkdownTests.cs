@@ -19,6 +19,25 @@ namespace BrasaTor.Tests
         }
 
         [Fact]
+        public void MarkdigAllowsDataUrlsForImagesOnly()
+        {
+            var parser = new MarkdigMarkdownParser();
+
+            Assert.Contains("src=\"data:image/png;base64,AAAA\"", parser.TransformMarkdown("![dot](data:image/png;base64,AAAA)"));
+            Assert.Contains("href=\"#\"", parser.TransformMarkdown("[page](data:text/html;base64,AAAA)"));
+            Assert.Contains("href=\"#\"", parser.TransformMarkdown("[run](VBScript:msgbox)"));
+            Assert.Contains("href=\"docs/a:b\"", parser.TransformMarkdown("[docs](docs/a:b)"));
+        }
+
+        [Fact]
+        public void TextStyleParserLinksOnlySafeUrls()
+        {
+            var html = new TextStyleParser().Parse("[site](https://example.org) and [trap](javascript:run) and *it*");
+
+            Assert.Equal("<a href=\"https://example.org\">site</a> and trap and <em>it</em>", html);
+        }
+
+        [Fact]
         public void ManagerAppliesNodeParsersByPriority()
         {
             var manager = new MarkdownParserManager(new IMarkdownNodeParser[]

@@ -1,7 +1,10 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using BrasaTor.Data;
 using BrasaTor.Data.Models;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace BrasaTor.Tests
@@ -35,6 +38,26 @@ namespace BrasaTor.Tests
             Assert.Null(await storage.GetByIdAsync(chat.Id));
             Assert.Empty(await storage.GetByChatIdAsync(chat.Id));
             Assert.Equal(new[] { other.Id }, (await storage.GetAllAsync()).Select(c => c.Id));
+        }
+
+        [Fact]
+        public async Task RebuildsAMessagesTableWithoutChatId()
+        {
+            TestEnvironment.UseFreshAppData();
+            var dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "chat.db");
+            using (var old = new SqliteConnection($"Data Source={dbPath};Pooling=False"))
+            {
+                old.Open();
+                using var command = old.CreateCommand();
+                command.CommandText = "CREATE TABLE Messages (Id INTEGER PRIMARY KEY, Text TEXT)";
+                command.ExecuteNonQuery();
+            }
+            using var storage = new SqlHistoryStorage();
+
+            var chat = await storage.CreateAsync("After upgrade");
+            await storage.AddAsync(chat.Id, Message.CreateNew("user", "still works", chat.Id));
+
+            Assert.Equal("still works", (await storage.GetByChatIdAsync(chat.Id)).Single().Content);
         }
     }
 }
