@@ -187,10 +187,11 @@ namespace Community.VisualStudio.Toolkit
             if (!File.Exists(FilePath))
                 return;
 
+            var properties = Properties.ToList();
             foreach (var line in File.ReadAllLines(FilePath))
             {
                 var separator = line.IndexOf('=');
-                var property = separator > 0 ? Properties.FirstOrDefault(p => p.Name == line.Substring(0, separator)) : null;
+                var property = separator > 0 ? properties.FirstOrDefault(p => p.Name == line.Substring(0, separator)) : null;
                 property?.SetValue(this, property.Converter.ConvertFromInvariantString(line.Substring(separator + 1)));
             }
         }
