@@ -49,7 +49,13 @@ namespace BrasaTor.Tests
         public async Task AWrongKeyShowsTheAuthenticationErrorAndDropsTheMessages()
         {
             _host.Configure("wrong-key");
-            var (viewModel, _) = await _host.OpenWindowAsync(new RecordingRenderer());
+            var earlier = new[] { ("user", "Earlier question"), ("assistant", "Earlier reply") };
+            var (viewModel, container) = await _host.OpenWindowAsync(new RecordingRenderer(), async c =>
+            {
+                var chat = await c.GetService<IChatRepository>().CreateAsync("Earlier");
+                foreach (var (role, content) in earlier)
+                    await c.GetService<IMessageRepository>().AddAsync(chat.Id, Message.CreateNew(role, content, chat.Id));
+            });
             using var _ = viewModel;
             var errors = new List<string>();
             viewModel.PropertyChanged += (s, e) =>
@@ -63,6 +69,14 @@ namespace BrasaTor.Tests
 
             Assert.StartsWith("Authentication failed. Please check your API key", errors.First(e => !string.IsNullOrEmpty(e)));
             Assert.Empty(errors.Last());
+            Assert.Equal(earlier, viewModel.Messages.Select(m => (m.Role, m.Content)));
+            var stored = await container.GetService<IMessageRepository>().GetByChatIdAsync(viewModel.CurrentChat.Id);
+            Assert.Equal(earlier, stored.Select(m => (m.Role, m.Content)));
+
+            // In a new chat the first question renames the chat and reloads its messages first.
+            await viewModel.CreateNewChatCommand.ExecuteAsync(null);
+            viewModel.InputMessageText = "Hello again?";
+            await viewModel.SendMessageCommand.ExecuteAsync(null);
             Assert.Empty(viewModel.Messages);
         }
 

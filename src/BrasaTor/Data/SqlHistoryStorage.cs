@@ -304,6 +304,28 @@ namespace BrasaTor.Data
             }
         }
 
+        public async Task DeleteByIdAsync(int messageId)
+        {
+            var connection = await GetConnectionAsync();
+
+            using (var transaction = connection.BeginTransaction())
+            {
+                try
+                {
+                    await connection.ExecuteAsync(
+                        "DELETE FROM Messages WHERE Id = @Id",
+                        new { Id = messageId },
+                        transaction);
+                    transaction.Commit();
+                }
+                catch
+                {
+                    transaction.Rollback();
+                    throw;
+                }
+            }
+        }
+
         public async Task UpdateAsync(int messageId, string content)
         {
             var connection = await GetConnectionAsync();

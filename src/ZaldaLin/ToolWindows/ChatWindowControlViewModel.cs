@@ -393,9 +393,8 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                 }
                 catch (HttpRequestException ex) when (ex.Message.Contains("401"))
                 {
-                    // On a 401 every message of the chat is deleted from storage, not only the two
-                    // added in this call.
-                    await messageService.DeleteByChatIdAsync(CurrentChat.Id);
+                    await messageService.DeleteByIdAsync(userMessage.Id);
+                    await messageService.DeleteByIdAsync(assistantMessage.Id);
                     Messages.Remove(assistantMessage);
                     Messages.Remove(Messages.FirstOrDefault(m => m.Id == userMessage.Id));
                     await browser.RenderContent(Messages);

@@ -12,6 +12,7 @@ namespace BrasaTor.Data.Interfaces
         Task<Message> AddAsync(int chatId, Message message);
         Task<IEnumerable<Message>> GetByChatIdAsync(int chatId);
         Task DeleteByChatIdAsync(int chatId);
+        Task DeleteByIdAsync(int messageId);
         Task UpdateAsync(int messageId, string content);
     }
 }
