@@ -15,7 +15,7 @@ namespace BrasaTor.ChatConsole
     /// </summary>
     internal sealed class ConsoleRenderer : IContentRenderer
     {
-        private List<(int Id, string Content)> _shown = new List<(int Id, string Content)>();
+        private List<(int Id, string Role, string Content)> _shown = new List<(int Id, string Role, string Content)>();
         private bool _lineOpen;
         private string _errorPage;
 
@@ -25,7 +25,7 @@ namespace BrasaTor.ChatConsole
 
         public Task RenderContent(IEnumerable<Message> messages)
         {
-            var page = messages.ToList();
+            var page = messages.Select(m => (m.Id, m.Role, Content: m.Content ?? string.Empty)).ToList();
             if (page.Count < _shown.Count || _shown.Where((shown, i) => shown.Id != page[i].Id).Any())
             {
                 WriteLine("----");
@@ -33,19 +33,18 @@ namespace BrasaTor.ChatConsole
             }
             for (var i = 0; i < page.Count; i++)
             {
-                var content = page[i].Content ?? string.Empty;
                 if (i >= _shown.Count)
                 {
                     EndLine();
-                    Console.Write($"{page[i].Role}: {content}");
+                    Console.Write($"{page[i].Role}: {page[i].Content}");
                     _lineOpen = true;
                 }
-                else if (content.Length > _shown[i].Content.Length)
+                else if (page[i].Content.Length > _shown[i].Content.Length)
                 {
-                    Console.Write(content.Substring(_shown[i].Content.Length));
+                    Console.Write(page[i].Content.Substring(_shown[i].Content.Length));
                 }
             }
-            _shown = page.Select(m => (m.Id, m.Content ?? string.Empty)).ToList();
+            _shown = page;
             _errorPage = null;
             return Task.CompletedTask;
         }
