@@ -177,7 +177,7 @@ namespace Community.VisualStudio.Toolkit
         }
 
         private static string FilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), typeof(T).FullName + ".settings");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), typeof(T).FullName + ".settings");
 
         private IEnumerable<PropertyDescriptor> Properties =>
             TypeDescriptor.GetProperties(this).Cast<PropertyDescriptor>().Where(p => !p.IsReadOnly);
