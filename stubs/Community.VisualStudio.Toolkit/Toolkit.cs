@@ -198,7 +198,6 @@ namespace Community.VisualStudio.Toolkit
 
         public virtual void Save()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllLines(FilePath, Properties.Select(p => p.Name + "=" + p.Converter.ConvertToInvariantString(p.GetValue(this))));
         }
     }
