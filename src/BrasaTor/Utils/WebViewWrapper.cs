@@ -502,8 +502,8 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
                     await _initializationComplete.Task;
                 }
 
+                var content = html;
                 html = BuildHtmlTemplate();
-                var content = "<div class=\"chat-container\"></div>";
                 html = html
                     .Replace("<head>", BuildHeaderHtml(LoadThemeStyles(DetermineTheme())))
                     .Replace("[content]", content)
@@ -564,7 +564,7 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
         private async Task FixAnchorLinksAsync()
         {
             var script = GetAnchorFixScript();
-            await WebView.ExecuteScriptAsync(script.Replace("\r", "\\r").Replace("\n", "\\n"));
+            await WebView.ExecuteScriptAsync(script);
         }
 
         private static string GetAnchorFixScript() => @"
@@ -635,7 +635,7 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
                         await _initializationComplete.Task;
                     }
 
-                    html = EscapeHtmlForScript(html);
+                    var escapedHtml = EscapeHtmlForScript(html);
 
                     var containerExists = await WebView.ExecuteScriptAsync(
                         "document.querySelector('.chat-container') !== null;"
@@ -649,7 +649,7 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
 
                     var result = await WebView.ExecuteScriptAsync($@"
                     try {{
-                        document.getElementById('___markdown-content___').innerHTML = ""{html}"";
+                        document.getElementById('___markdown-content___').innerHTML = ""{escapedHtml}"";
                         true;
                     }} catch (e) {{
                         console.error(e);
