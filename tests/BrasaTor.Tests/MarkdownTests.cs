@@ -16,6 +16,7 @@ namespace BrasaTor.Tests
             Assert.Contains("<strong>bold</strong>", html);
             Assert.Contains("<pre><code class=\"language-csharp\">var x = 1;", html);
             Assert.Contains("<a href=\"#\">click</a>", html);
+            Assert.Contains("<strong>bold</strong> <code>x</code> <em>it</em>", new MarkdigMarkdownParser().TransformMarkdown("**bold** `x` *it*"));
         }
 
         [Fact]
@@ -50,6 +51,8 @@ namespace BrasaTor.Tests
             Assert.Contains("<h1>Head</h1>", html);
             Assert.Contains("<strong>bold</strong>", html);
             Assert.Contains("<pre><code class=\"language-html\">&lt;b&gt;x&lt;/b&gt;</code></pre>", html);
+            Assert.Equal("<pre><code class=\"language-sh\">echo **hi** [a](b)\n# note</code></pre>\nrun <code>*x*</code>",
+                manager.TransformMarkdown("```sh\necho **hi** [a](b)\n# note\n```\nrun `*x*`"));
         }
     }
 }

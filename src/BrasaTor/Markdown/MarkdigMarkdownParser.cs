@@ -15,8 +15,8 @@ namespace BrasaTor.Markdown
 
     public class MarkdigMarkdownParser : IMarkdownHandler
     {
-        private static readonly Regex MultipleNewlines = new Regex(@"\n{3,}", RegexOptions.Compiled);
-        private static readonly Regex SpaceBetweenTags = new Regex(@">\s+<", RegexOptions.Compiled);
+        private static readonly Regex MultipleNewlines = new Regex(@"\n{3,}(?![^<]*</code>)", RegexOptions.Compiled);
+        private static readonly Regex SpaceBetweenTags = new Regex(@">\s*\n\s*<", RegexOptions.Compiled);
 
         private readonly MarkdownPipeline _pipeline;
 
@@ -72,10 +72,10 @@ namespace BrasaTor.Markdown
                 html = writer.ToString();
             }
 
-            // Cleanup whitespace and newlines
+            // Cleanup whitespace and newlines; blank lines inside code, where no tag comes before
+            // </code>, stay.
             html = MultipleNewlines.Replace(html, "\n\n");
-            // Also strips whitespace between tags inside code blocks, such as the indentation of
-            // lines that begin with a tag.
+            // Only whitespace holding a line break goes, so a space between inline elements stays.
             html = SpaceBetweenTags.Replace(html, "><");
             html = html.Trim();
 

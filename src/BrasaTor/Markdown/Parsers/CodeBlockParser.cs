@@ -49,9 +49,8 @@ namespace BrasaTor.Markdown.Parsers
                 ? match.Groups["lang"].Value 
                 : "plaintext";
                 
-            // Trim drops leading indentation on the first code line as well as surrounding blank
-            // lines.
-            var code = match.Groups["code"].Value.Trim();
+            // Surrounding line breaks are dropped; the first code line keeps its indentation.
+            var code = match.Groups["code"].Value.Trim('\r', '\n');
             
             // Handle escaped backticks within the code
             code = code.Replace("\\`", "`");

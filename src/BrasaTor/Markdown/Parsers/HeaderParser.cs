@@ -15,9 +15,10 @@ namespace BrasaTor.Markdown.Parsers
 
             // Deepest level first, although the required space after the hashes already keeps the
             // patterns apart.
-            content = Regex.Replace(content, @"^### (.+)$", "<h3>$1</h3>", multilineOptions);
-            content = Regex.Replace(content, @"^## (.+)$", "<h2>$1</h2>", multilineOptions);
-            content = Regex.Replace(content, @"^# (.+)$", "<h1>$1</h1>", multilineOptions);
+            // A line inside code, where no tag comes before </code>, is no heading.
+            content = Regex.Replace(content, @"^### (?![^<]*</code>)(.+)$", "<h3>$1</h3>", multilineOptions);
+            content = Regex.Replace(content, @"^## (?![^<]*</code>)(.+)$", "<h2>$1</h2>", multilineOptions);
+            content = Regex.Replace(content, @"^# (?![^<]*</code>)(.+)$", "<h1>$1</h1>", multilineOptions);
 
             return content;
         }

@@ -14,15 +14,16 @@ namespace BrasaTor.Markdown.Parsers
         /// </summary>
         public string Parse(string content, RegexOptions options = RegexOptions.None)
         {
+            // Markup inside code, where no tag comes before </code>, is left as it is.
             // Bold
-            content = Regex.Replace(content, @"\*\*([^\*]+)\*\*", "<strong>$1</strong>", options);
+            content = Regex.Replace(content, @"\*\*(?![^<]*</code>)([^\*]+)\*\*", "<strong>$1</strong>", options);
 
             // Italic
-            content = Regex.Replace(content, @"\*([^\*]+)\*", "<em>$1</em>", options);
+            content = Regex.Replace(content, @"\*(?![^<]*</code>)([^\*]+)\*", "<em>$1</em>", options);
 
             // Links
             content = Regex.Replace(content,
-                @"\[([^\]]+)\]\(([^\)]+)\)",
+                @"\[(?![^<]*</code>)([^\]]+)\]\(([^\)]+)\)",
                 match => IsAllowedUrl(WebUtility.HtmlDecode(match.Groups[2].Value))
                     ? $"<a href=\"{match.Groups[2].Value}\">{match.Groups[1].Value}</a>"
                     : match.Groups[1].Value,
