@@ -73,7 +73,7 @@ namespace BrasaTor.Tests
             var stored = await container.GetService<IMessageRepository>().GetByChatIdAsync(viewModel.CurrentChat.Id);
             Assert.Equal(earlier, stored.Select(m => (m.Role, m.Content)));
 
-            // In a new chat the first question renames the chat and reloads its messages first.
+            // In a new chat the first question renames the chat first.
             await viewModel.CreateNewChatCommand.ExecuteAsync(null);
             viewModel.InputMessageText = "Hello again?";
             await viewModel.SendMessageCommand.ExecuteAsync(null);

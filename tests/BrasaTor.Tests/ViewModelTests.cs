@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -109,6 +110,20 @@ namespace BrasaTor.Tests
             Assert.Null(await container.GetService<IChatRepository>().GetByIdAsync(chat.Id));
             Assert.Empty(await container.GetService<IMessageRepository>().GetByChatIdAsync(chat.Id));
             Assert.Equal(new[] { "Old" }, (await container.GetService<IChatRepository>().GetAllAsync()).Select(c => c.Name));
+
+            // A question after deleting the open chat goes to a new stored chat, busy until its reply is in.
+            var idleWith = new List<int>();
+            viewModel.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(viewModel.IsBusy) && !viewModel.IsBusy)
+                    idleWith.Add(viewModel.Messages.Count);
+            };
+            viewModel.InputMessageText = "After delete";
+            await viewModel.SendMessageCommand.ExecuteAsync(null);
+
+            Assert.Equal(new[] { 2 }, idleWith);
+            Assert.Empty(await container.GetService<IMessageRepository>().GetByChatIdAsync(chat.Id));
+            Assert.Equal("After delete", (await container.GetService<IChatRepository>().GetByIdAsync(viewModel.CurrentChat.Id)).Name);
         }
 
         [Fact]

@@ -39,6 +39,8 @@ namespace ZaldaLin.ToolWindows
 
         private bool isAiServiceConfigured;
 
+        private int errorsShown;
+
         public bool IsAiServiceConfigured
         {
             get => isAiServiceConfigured;
@@ -64,6 +66,8 @@ namespace ZaldaLin.ToolWindows
         [RelayCommand(CanExecute = nameof(IsUiEnabled))]
         public async Task CreateNewChat()
         {
+            // A caller that is already busy, such as SendMessage, stays busy afterwards.
+            var wasBusy = IsBusy;
             try
             {
                 IsBusy = true;
@@ -79,7 +83,7 @@ namespace ZaldaLin.ToolWindows
             }
             finally
             {
-                IsBusy = false;
+                IsBusy = wasBusy;
             }
         }
 
@@ -231,7 +235,7 @@ namespace ZaldaLin.ToolWindows
                 }
                 catch (Exception ex)
                 {
-                    await ShowError($"Failed to initialize chat window");
+                    await ShowError($"Failed to initialize chat window: {ex.Message}");
                 }
             }).FireAndForget(true);
         }
@@ -361,9 +365,9 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                         ? InputMessageText.Substring(0, 47) + "..."
                         : InputMessageText;
                     await chatService.UpdateAsync(CurrentChat);
-                    // Raising CurrentChat reloads the chat through the OnPropertyChanged override
-                    // below.
-                    OnPropertyChanged(nameof(CurrentChat));
+                    // A new Chats collection shows the new name; the chat is not reloaded, which
+                    // would replace Messages while the reply streams in.
+                    Chats = new ObservableCollection<Chat>(Chats);
                 }
 
                 // Create and save empty assistant message first
@@ -431,6 +435,8 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                 await messageService.DeleteByChatIdAsync(chat.Id);
                 await chatService.DeleteAsync(chat.Id);
                 Chats.Remove(chat);
+                if (chat == CurrentChat)
+                    CurrentChat = null;
                 Messages.Clear();
                 await browser.RenderContent(Messages);
             }
@@ -472,15 +478,16 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
         /// </summary>
         private async Task ShowError(string message, bool isAuthError = false)
         {
+            var shown = ++errorsShown;
             ErrorMessage = message;
             if (isAuthError)
             {
                 ErrorMessage += "\n\nTo configure BrasaTor:\n1. Go to Tools > Options > BrasaTor\n2. Enter your API key\n3. Select your preferred model";
             }
-            // If another error is shown during this delay, the earlier call's clear still removes
-            // the newer text when it wakes.
+            // An error shown during this delay is left for its own call to clear.
             await Task.Delay(4000);
-            ErrorMessage = string.Empty;
+            if (shown == errorsShown)
+                ErrorMessage = string.Empty;
         }
 
         /// <summary>
