@@ -21,7 +21,7 @@ namespace BrasaTor
     [InstalledProductRegistration(Vsix.Name, Vsix.Description, Vsix.Version)]
     [ProvideToolWindow(typeof(ChatWindow.Pane),
         Style = Microsoft.VisualStudio.Shell.VsDockStyle.Tabbed,
-        Window = "{3AE79031-E1BC-11D0-8F78-00A0C9110057}")]
+        Window = ToolWindowGuids80.SolutionExplorer)]
     [ProvideToolWindowVisibility(typeof(ChatWindow.Pane), UIContextGuids80.SolutionHasSingleProject)]
     [ProvideToolWindowVisibility(typeof(ChatWindow.Pane), UIContextGuids80.SolutionHasMultipleProjects)]
     [ProvideToolWindowVisibility(typeof(ChatWindow.Pane), UIContextGuids80.NoSolution)]

@@ -10,7 +10,7 @@ namespace BrasaTor.Commands
     /// Command id within the package's command set; it has to match the id declared in the command
     /// table.
     /// </summary>
-    [Command(256)]
+    [Command(PackageIds.LaunchVelvelin)]
     internal sealed class ShowToolWindowCommand : BaseCommand<ShowToolWindowCommand>
     {
         protected override async Task ExecuteAsync(Microsoft.VisualStudio.Shell.OleMenuCmdEventArgs e)
