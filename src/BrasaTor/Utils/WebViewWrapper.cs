@@ -60,7 +60,7 @@ namespace BrasaTor.Utils
             WebView.NavigationStarting += OnBrowserNavigationStarting;
             WebView.NavigationCompleted += OnBrowserNavigationCompleted;
             WebView.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, VsBrushes.ToolWindowBackgroundKey);
-            WebView.WebMessageReceived += OnWebMessageReceived;;
+            WebView.WebMessageReceived += OnWebMessageReceived;
         }
 
 
@@ -563,8 +563,7 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
 
         private async Task FixAnchorLinksAsync()
         {
-            var script = GetAnchorFixScript();
-            await WebView.ExecuteScriptAsync(script);
+            await WebView.ExecuteScriptAsync(GetAnchorFixScript());
         }
 
         private static string GetAnchorFixScript() => @"
@@ -895,7 +894,6 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
                 ? "chat-light.css"
                 : "chat-dark.css";
 
-            var executablePath = GetExecutablePath();
             var highlightLocalPath = $"https://{MARKDOWN_HOST}/utils/{highlightPath}";
             var cdnPath = $"https://{MARKDOWN_HOST}/utils/{prismPath}";
             var cssLocalPath = $"https://{MARKDOWN_HOST}/utils/{cssPath}";

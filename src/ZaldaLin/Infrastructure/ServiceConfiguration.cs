@@ -51,8 +51,7 @@ namespace ZaldaLin.Infrastructure
         {
             try
             {
-                var task = ConfigureServicesAsync();
-                return task.GetAwaiter().GetResult();
+                return ConfigureServicesAsync().GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {

@@ -457,8 +457,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
             {
                 IsBusy = true;
                 // Create a timestamp-based name instead of using InputText
-                var newName = $"Chat {DateTime.Now:yyyy-MM-dd HH:mm}";
-                chat.Name = newName;
+                chat.Name = $"Chat {DateTime.Now:yyyy-MM-dd HH:mm}";
                 await chatService.UpdateAsync(chat);
                 OnPropertyChanged(nameof(CurrentChat));
             }
@@ -499,10 +498,9 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
             base.OnPropertyChanged(e);
             if (e.PropertyName == nameof(CurrentChat))
             {
-                var chatsList = Chats.ToList();
                 // A new collection instance forces the chat list to refresh so the changed name is
                 // shown.
-                Chats = new ObservableCollection<Chat>(chatsList);
+                Chats = new ObservableCollection<Chat>(Chats.ToList());
                 await LoadChat(CurrentChat);
             }
         }
