@@ -31,7 +31,7 @@ namespace BrasaTor.Utils
         private const string BROWSING_HOST = "browsing-file-host";
         private bool _isInitializing;
         private bool _isNavigating;
-        private readonly IMarkdownHandler _markdownParserManager;
+        private readonly IMarkdownHandler _markdownHandler;
 
         public bool IsInitialized { get; private set; }
 
@@ -53,9 +53,9 @@ namespace BrasaTor.Utils
         private TaskCompletionSource<bool> _navigationComplete = new TaskCompletionSource<bool>();
         private readonly SemaphoreSlim _navigationSemaphore = new SemaphoreSlim(1, 1);
 
-        public WebViewWrapper(IMarkdownHandler markdownParserManager)
+        public WebViewWrapper(IMarkdownHandler markdownHandler)
         {
-            _markdownParserManager = markdownParserManager;
+            _markdownHandler = markdownHandler;
             WebView.Initialized += OnBrowserInitialized;
             WebView.NavigationStarting += OnBrowserNavigationStarting;
             WebView.NavigationCompleted += OnBrowserNavigationCompleted;
@@ -150,13 +150,13 @@ namespace BrasaTor.Utils
                 }
 
                 // Update existing content
-                var contentJson = EscapeHtmlForScript(htmlBuilder.ToString())
+                var escapedHtml = EscapeHtmlForScript(htmlBuilder.ToString())
                     .Replace("`", "\\`")
                     .Replace("${", "\\${");
                 await WebView.ExecuteScriptAsync($@"
                     (function() {{
                         const content = document.getElementById('___markdown-content___');
-                        content.innerHTML = `{contentJson}`;
+                        content.innerHTML = `{escapedHtml}`;
                         if (typeof Prism !== 'undefined') {{
                             Prism.highlightAllUnder(content);
                         }}
@@ -225,7 +225,7 @@ namespace BrasaTor.Utils
 
             return Regex.Replace(
                     Regex.Replace(
-                        _markdownParserManager.TransformMarkdown(content),
+                        _markdownHandler.TransformMarkdown(content),
                         @"<pre><code class=""language-(\w+)"">",
                         @"<pre class=""line-numbers""><code class=""language-$1"">"
                     ),
@@ -895,12 +895,12 @@ body {{ background-color: var(--vscode-editor-background); color: var(--vscode-e
                 : "chat-dark.css";
 
             var highlightLocalPath = $"https://{MARKDOWN_HOST}/utils/{highlightPath}";
-            var cdnPath = $"https://{MARKDOWN_HOST}/utils/{prismPath}";
+            var prismLocalPath = $"https://{MARKDOWN_HOST}/utils/{prismPath}";
             var cssLocalPath = $"https://{MARKDOWN_HOST}/utils/{cssPath}";
 
             return @$"
             <link rel=""stylesheet"" href=""{highlightLocalPath}"">
-            <link rel=""stylesheet"" href=""{cdnPath}"">
+            <link rel=""stylesheet"" href=""{prismLocalPath}"">
             <link rel=""stylesheet"" href=""{cssLocalPath}"">";
         }
 

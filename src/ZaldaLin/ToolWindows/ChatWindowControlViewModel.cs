@@ -20,8 +20,8 @@ namespace ZaldaLin.ToolWindows
 {
     public partial class ChatWindowControlViewModel : ObservableObject, IDisposable
     {
-        private readonly IChatRepository chatService;
-        private readonly IMessageRepository messageService;
+        private readonly IChatRepository chatRepository;
+        private readonly IMessageRepository messageRepository;
         private readonly IAiService aiService;
         private readonly IContentRenderer browser;
 
@@ -73,7 +73,7 @@ namespace ZaldaLin.ToolWindows
                 IsBusy = true;
                 // The placeholder name "Chat" is replaced by the first message's text in
                 // SendMessage.
-                var newChat = await chatService.CreateAsync("Chat");
+                var newChat = await chatRepository.CreateAsync("Chat");
                 Chats.Add(newChat);
                 await LoadChat(newChat);
             }
@@ -147,13 +147,13 @@ namespace ZaldaLin.ToolWindows
         public UIElement BrowserView => browser.WebView;
 
         public ChatWindowControlViewModel(
-            IChatRepository chatService,
-            IMessageRepository messageService,
+            IChatRepository chatRepository,
+            IMessageRepository messageRepository,
             IAiService aiService,
             IContentRenderer browser)
         {
-            this.chatService = chatService;
-            this.messageService = messageService;
+            this.chatRepository = chatRepository;
+            this.messageRepository = messageRepository;
             this.aiService = aiService;
             this.browser = browser;
 
@@ -253,7 +253,7 @@ namespace ZaldaLin.ToolWindows
                     return;
                 }
 
-                var chats = await chatService.GetAllAsync();
+                var chats = await chatRepository.GetAllAsync();
                 // A null result from the repository is treated as an empty list.
                 Chats = new ObservableCollection<Chat>(chats ?? Enumerable.Empty<Chat>());
                 
@@ -314,7 +314,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
             try
             {
                 CurrentChat = chat;
-                var messages = await messageService.GetByChatIdAsync(chat.Id);
+                var messages = await messageRepository.GetByChatIdAsync(chat.Id);
                 // Replacing the collection instead of clearing it raises a single Messages change
                 // for bindings.
                 Messages = new ObservableCollection<Message>(messages ?? Enumerable.Empty<Message>());
@@ -352,7 +352,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
 
                 // Create user message with the new Message model
                 var userMessage = Message.CreateNew("user", InputMessageText, CurrentChat.Id);
-                userMessage = await messageService.AddAsync(CurrentChat.Id, userMessage);
+                userMessage = await messageRepository.AddAsync(CurrentChat.Id, userMessage);
                 Messages.Add(userMessage);
                 await browser.RenderContent(Messages);
 
@@ -364,7 +364,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                     CurrentChat.Name = InputMessageText.Length > 50 
                         ? InputMessageText.Substring(0, 47) + "..."
                         : InputMessageText;
-                    await chatService.UpdateAsync(CurrentChat);
+                    await chatRepository.UpdateAsync(CurrentChat);
                     // A new Chats collection shows the new name; the chat is not reloaded, which
                     // would replace Messages while the reply streams in.
                     Chats = new ObservableCollection<Chat>(Chats);
@@ -372,7 +372,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
 
                 // Create and save empty assistant message first
                 var assistantMessage = Message.CreateNew("assistant", string.Empty, CurrentChat.Id);
-                assistantMessage = await messageService.AddAsync(CurrentChat.Id, assistantMessage);
+                assistantMessage = await messageRepository.AddAsync(CurrentChat.Id, assistantMessage);
                 Messages.Add(assistantMessage);
                 await browser.RenderContent(Messages);
 
@@ -393,12 +393,12 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                     }
 
                     // Save final content to database
-                    await messageService.UpdateAsync(assistantMessage.Id, assistantMessage.Content);
+                    await messageRepository.UpdateAsync(assistantMessage.Id, assistantMessage.Content);
                 }
                 catch (HttpRequestException ex) when (ex.Message.Contains("401"))
                 {
-                    await messageService.DeleteByIdAsync(userMessage.Id);
-                    await messageService.DeleteByIdAsync(assistantMessage.Id);
+                    await messageRepository.DeleteByIdAsync(userMessage.Id);
+                    await messageRepository.DeleteByIdAsync(assistantMessage.Id);
                     Messages.Remove(assistantMessage);
                     Messages.Remove(Messages.FirstOrDefault(m => m.Id == userMessage.Id));
                     await browser.RenderContent(Messages);
@@ -432,8 +432,8 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
             try
             {
                 IsBusy = true;
-                await messageService.DeleteByChatIdAsync(chat.Id);
-                await chatService.DeleteAsync(chat.Id);
+                await messageRepository.DeleteByChatIdAsync(chat.Id);
+                await chatRepository.DeleteAsync(chat.Id);
                 Chats.Remove(chat);
                 if (chat == CurrentChat)
                     CurrentChat = null;
@@ -458,7 +458,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                 IsBusy = true;
                 // Create a timestamp-based name instead of using InputText
                 chat.Name = $"Chat {DateTime.Now:yyyy-MM-dd HH:mm}";
-                await chatService.UpdateAsync(chat);
+                await chatRepository.UpdateAsync(chat);
                 OnPropertyChanged(nameof(CurrentChat));
             }
             catch (Exception ex)
