@@ -71,7 +71,7 @@ namespace BrasaTor.Api
                     if (data == "[DONE]")
                         yield break;
 
-                    var content = JsonConvert.DeserializeObject<ResponseModel>(data)?.Choices?.FirstOrDefault()?.Message?.content;
+                    var content = JsonConvert.DeserializeObject<ResponseModel>(data)?.Choices?.FirstOrDefault()?.Message?.Content;
                     if (!string.IsNullOrEmpty(content))
                         yield return content;
                 }

@@ -7,8 +7,8 @@ namespace BrasaTor.ChatGPT.Models
     /// JsonProperty fixes the wire keys, so renaming these parameters leaves the JSON unchanged.
     /// </summary>
     public record ChatMessageModel(
-        [property: JsonProperty(PropertyName = "role")] string role,
-        [property: JsonProperty(PropertyName = "content")] string content
+        [property: JsonProperty(PropertyName = "role")] string Role,
+        [property: JsonProperty(PropertyName = "content")] string Content
     );
     /// <summary>
     /// Created is an int, so Newtonsoft throws while reading a reply whose "created" value lies
