@@ -400,7 +400,7 @@ Visit [chatassistant.example](https://chatassistant.example/) to learn more.";
                     await messageRepository.DeleteByIdAsync(userMessage.Id);
                     await messageRepository.DeleteByIdAsync(assistantMessage.Id);
                     Messages.Remove(assistantMessage);
-                    Messages.Remove(Messages.FirstOrDefault(m => m.Id == userMessage.Id));
+                    Messages.Remove(userMessage);
                     await browser.RenderContent(Messages);
                     await ShowError("Authentication failed. Please check your API key in Tools > Options > BrasaTor.", isAuthError: true);
                 }
