@@ -69,8 +69,6 @@ namespace BrasaTor.ChatConsole
                         break;
                     case "/delete":
                         await PressAsync(viewModel.DeleteChatCommand, viewModel.CurrentChat);
-                        // The window's chat picker drops its selection, and so CurrentChat, when the chat leaves the list.
-                        if (!viewModel.Chats.Contains(viewModel.CurrentChat)) viewModel.CurrentChat = null;
                         break;
                     case "/chats":
                         foreach (var (chat, index) in viewModel.Chats.Select((c, i) => (c, i + 1)))
